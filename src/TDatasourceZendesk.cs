@@ -109,7 +109,7 @@ namespace ZentaRen {
                             organizationName = "";
                         }
                         string email = (string)userJson["email"];
-                        string url = mBaseUrl + "/agent/users/" + id + "/assigned_tickets";
+                        string url = mBaseUrl.Substring(0, mBaseUrl.Length - "/api/v2".Length) + "/agent/users/" + id + "/assigned_tickets";
                         List<string> cells = new List<string>();
                         cells.Add(id ?? "");
                         cells.Add(phone);
@@ -290,7 +290,11 @@ namespace ZentaRen {
                         if (statusCode == HttpStatusCode.InternalServerError)
                         {
                             Thread.Sleep(10000);
-                            httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                            HttpWebRequest retryRequest = (HttpWebRequest)WebRequest.Create(aUrl);
+                            retryRequest.Method = httpWebRequest.Method;
+                            retryRequest.Timeout = httpWebRequest.Timeout;
+                            retryRequest.Headers = httpWebRequest.Headers;
+                            httpWebResponse = (HttpWebResponse)retryRequest.GetResponse();
                         }
                         else
                         {

@@ -63,8 +63,8 @@ namespace ZentaRen.Tests {
             var import = Import("\"ApiKey\":\"key\"");
             var expected = Enumerable.Range(1, 150).Where(i => i % 3 != 0).Select(i => new[] {
                 i.ToString(), "+1 555 " + i, "User " + i, i % 4 == 0 || i % 4 == 3 ? "" : "Org " + (i % 4) * 55,
-                "u" + i + "@example.com", "Phone", "User" });
-            Assert.Equal(expected, import.Rows.Select(r => r.Where((c, i) => i != 5).ToArray()));
+                "u" + i + "@example.com", mUrl.Replace("/api/v2", "/agent/users/") + i + "/assigned_tickets", "Phone", "User" });
+            Assert.Equal(expected, import.Rows);
             Assert.Equal(2, import.Calls);
             Assert.False(import.Failed);
         }
@@ -83,6 +83,15 @@ namespace ZentaRen.Tests {
             Assert.False(import.Answer);
             Assert.True(import.Failed);
             Assert.Contains(mUrl + "/organizations?per_page=100", Assert.Single(import.Errors));
+        }
+
+        [Fact]
+        public void ARequestAnswered500IsSentOnceMore() {
+            StartServer(3);
+            mServer.FailingRequests = 1;
+            var import = Import("\"ApiKey\":\"key\"");
+            Assert.False(import.Failed);
+            Assert.Equal(2, import.Rows.Count);
         }
 
         public void Dispose() {
