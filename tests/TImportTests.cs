@@ -40,7 +40,7 @@ namespace ZentaRen.Tests {
         }
 
         /// <summary>Drives the datasource as the example does, in batches of 50 rows.</summary>
-        private (List<string[]> Rows, int Calls, bool Answer, bool Failed, List<string> Errors) Import(string aCredentials) {
+        private (List<string[]> Rows, int Calls, bool Failed, List<string> Errors) Import(string aCredentials) {
             var datasource = new TDatasourceZendesk();
             var errors = new List<string>();
             datasource.LogEvent += (aLevel, aMessage) => { if (aLevel == BravaLor.Datasource2.TDatasourceLogLevelEnum.dsLogErrorsOnly) errors.Add(aMessage); };
@@ -54,7 +54,7 @@ namespace ZentaRen.Tests {
                 rows.AddRange(batch);
                 calls++;
             } while (answer);
-            return (rows, calls, answer, datasource.Failed, errors);
+            return (rows, calls, datasource.Failed, errors);
         }
 
         [Fact]
@@ -80,7 +80,8 @@ namespace ZentaRen.Tests {
         public void RefusedCredentialsFailTheImport() {
             StartServer(3);
             var import = Import("\"Password\":\"wrong\"");
-            Assert.False(import.Answer);
+            // The first call for rows answers false.
+            Assert.Equal(1, import.Calls);
             Assert.True(import.Failed);
             Assert.Contains(mUrl + "/organizations?per_page=100", Assert.Single(import.Errors));
         }
