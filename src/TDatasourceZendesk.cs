@@ -285,6 +285,7 @@ namespace ZentaRen {
                     if (httpWebResponse2 != null)
                     {
                         HttpStatusCode statusCode = httpWebResponse2.StatusCode;
+                        httpWebResponse2.Close();
                         // A 500 gets one retry after 10 seconds; any other failure, or a second
                         // failure, propagates to the caller.
                         if (statusCode == HttpStatusCode.InternalServerError)
@@ -294,7 +295,15 @@ namespace ZentaRen {
                             retryRequest.Method = httpWebRequest.Method;
                             retryRequest.Timeout = httpWebRequest.Timeout;
                             retryRequest.Headers = httpWebRequest.Headers;
-                            httpWebResponse = (HttpWebResponse)retryRequest.GetResponse();
+                            try
+                            {
+                                httpWebResponse = (HttpWebResponse)retryRequest.GetResponse();
+                            }
+                            catch (WebException retryEx)
+                            {
+                                retryEx.Response?.Close();
+                                throw;
+                            }
                         }
                         else
                         {
