@@ -198,10 +198,10 @@ namespace ZentaRen {
                 var json = JObject.Parse(sr.ReadToEnd());
                 foreach (JToken token in (JArray)json["organizations"])
                 {
-                    var j = (JObject)token;
+                    var organizationJson = (JObject)token;
                     // Add throws on a duplicate id, which aborts the whole organization query.
-                    if (j["id"] != null && j["name"] != null) {
-                        mOrganizations.Add((long)j["id"], (string)j["name"]);
+                    if (organizationJson["id"] != null && organizationJson["name"] != null) {
+                        mOrganizations.Add((long)organizationJson["id"], (string)organizationJson["name"]);
                     }
                 }
 
@@ -248,10 +248,10 @@ namespace ZentaRen {
                 mBaseUrl = "https://" + mBaseUrl;
             }
             if (!mBaseUrl.EndsWith("/api/v2")) {
-                string[] array = mBaseUrl.Split(new string[1] { ".zendesk.com" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = mBaseUrl.Split(new[] { ".zendesk.com" }, StringSplitOptions.RemoveEmptyEntries);
                 // Everything after ".zendesk.com" is dropped; without that domain in the URL,
-                // array[0] is the whole string and the domain is appended to it.
-                mBaseUrl = array[0] + ".zendesk.com/api/v2";
+                // parts[0] is the whole string and the domain is appended to it.
+                mBaseUrl = parts[0] + ".zendesk.com/api/v2";
             }
         }
 
@@ -281,11 +281,11 @@ namespace ZentaRen {
             {
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    HttpWebResponse httpWebResponse2 = ex.Response as HttpWebResponse;
-                    if (httpWebResponse2 != null)
+                    HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
+                    if (errorResponse != null)
                     {
-                        HttpStatusCode statusCode = httpWebResponse2.StatusCode;
-                        httpWebResponse2.Close();
+                        HttpStatusCode statusCode = errorResponse.StatusCode;
+                        errorResponse.Close();
                         // A 500 gets one retry after 10 seconds; any other failure, or a second
                         // failure, propagates to the caller.
                         if (statusCode == HttpStatusCode.InternalServerError)
