@@ -87,8 +87,7 @@ namespace ZentaRen {
             // Reads one user page and advances mNextUsersUrl; on any exception the URL stays put.
             using (StreamReader sr = new StreamReader(ZendeskHttpGet(mNextUsersUrl).GetResponseStream())) {
                 var json = JObject.Parse(sr.ReadToEnd());
-                var usersJson = (JArray)json["users"];
-                foreach (JToken user in usersJson)
+                foreach (JToken user in (JArray)json["users"])
                 {
                     var userJson = (JObject)user;
                     mUserCount++;
